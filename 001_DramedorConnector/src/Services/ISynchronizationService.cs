@@ -1,0 +1,6 @@
+namespace Dramedor.Connector.Services;
+
+public interface ISynchronizationService
+{
+    Task SynchronizeAsync(CancellationToken cancellationToken);
+}

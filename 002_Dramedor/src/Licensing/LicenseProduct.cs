@@ -1,0 +1,7 @@
+namespace Dramedor.Licensing;
+
+public enum LicenseProduct
+{
+    Connector,
+    R2API
+}

@@ -1,0 +1,3 @@
+namespace Dramedor.Licensing;
+
+public sealed class LicenseValidationException(string message) : Exception(message);
