@@ -44,7 +44,7 @@ public class Program
             {
                 // License check runs first, so nothing else starts, not even a worker, without a
                 // valid license.json.
-                LicenseValidator.ValidateFile(Path.Combine(AppContext.BaseDirectory, "license.json"), LicenseProduct.R2Api);
+                LicenseValidator.ValidateFile(Path.Combine(AppContext.BaseDirectory, "license.json"), LicenseProduct.R2API);
             }
             catch (LicenseValidationException ex)
             {

@@ -66,7 +66,7 @@ public sealed class R2ReadinessHealthCheck : IHealthCheck
         {
             LicenseValidator.ValidateFile(
                 Path.Combine(AppContext.BaseDirectory, "license.json"),
-                LicenseProduct.Dramedor);
+                LicenseProduct.R2API);
             return true;
         }
         catch (LicenseValidationException)

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Dramedor.R2API.Controllers;
-using Dramedor.R2API.Services;
 
 namespace Dramedor.R2API;
 
@@ -122,7 +121,7 @@ public sealed class R2WorkerServer
             R2SessionRegistry.TryGetActiveSession(sessionId, out var session);
             return R2NativeSessionGate.Execute<IActionResult>(session, () =>
             {
-                _ = ManageSessions.ReadOrCreate(sessionId, login.Firma, null, null, out _, out var message, out var created, out _);
+                ManageSessions.ReadOrCreate(sessionId, login.Firma, null, null, out _, out var message, out var created, out _);
                 if (created != true)
                 {
                     return new UnauthorizedObjectResult(new { success = false, error = message });

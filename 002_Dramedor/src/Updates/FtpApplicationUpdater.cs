@@ -89,7 +89,9 @@ public sealed class FtpApplicationUpdater(FtpUpdateOptions options, string appli
     {
         FtpWebRequest request = (FtpWebRequest)WebRequest.Create(uri);
         request.Method = WebRequestMethods.Ftp.DownloadFile;
-        request.Credentials = new NetworkCredential("anonymous", "anonymous@vendor.example");
+        request.Credentials = string.IsNullOrEmpty(options.Username)
+            ? new NetworkCredential("anonymous", "anonymous@vendor.example")
+            : new NetworkCredential(options.Username, options.Password);
         request.UseBinary = true;
         request.EnableSsl = options.EnableSsl;
         return (FtpWebResponse)await request.GetResponseAsync().WaitAsync(cancellationToken);

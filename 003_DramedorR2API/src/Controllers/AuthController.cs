@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using Dramedor.R2API.Services;
 
 namespace Dramedor.R2API.Controllers;
 
@@ -58,7 +57,7 @@ public sealed class AuthController : R2OperationsControllerBase
         {
             return R2NativeSessionGate.Execute<IActionResult>(nativeSession, () =>
             {
-                _ = ManageSessions.ReadOrCreate(sessionId, firma, null, null, out _, out var message, out var created, out _);
+                ManageSessions.ReadOrCreate(sessionId, firma, null, null, out _, out var message, out var created, out _);
                 if (created != true)
                 {
                     return Unauthorized(new { error = message });
