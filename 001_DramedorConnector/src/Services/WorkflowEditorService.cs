@@ -38,10 +38,10 @@ public sealed class WorkflowEditorService
             .ToArray();
     }
 
-    public Task<string> ReadAsync(string fileName, CancellationToken cancellationToken) =>
+    public Task<string> ReadAsync(string fileName, CancellationToken cancellationToken = default) =>
         File.ReadAllTextAsync(ResolveFilePath(fileName), cancellationToken);
 
-    public async Task SaveAsync(string fileName, string yaml, CancellationToken cancellationToken)
+    public async Task SaveAsync(string fileName, string yaml, CancellationToken cancellationToken = default)
     {
         // Both checks run before writing, so an invalid file never replaces the saved one.
         ValidateYaml(yaml);

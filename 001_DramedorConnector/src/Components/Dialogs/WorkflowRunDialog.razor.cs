@@ -57,7 +57,7 @@ public class WorkflowRunDialog : ComponentBase
         __builder.OpenComponent<RadzenButton>(29);
         __builder.AddComponentParameter(30, "Text", (object)"Zamknij");
         __builder.AddComponentParameter(31, "ButtonStyle", (object)ButtonStyle.Secondary);
-        __builder.AddComponentParameter(32, "Click", (object)EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => DialogService.Close())));
+        __builder.AddComponentParameter(32, "Click", (object)EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => DialogService.CloseSide())));
         // While running is true, the dialog cannot be closed from this button.
         __builder.AddComponentParameter(33, "Disabled", (object)running);
         __builder.CloseComponent();
