@@ -23,7 +23,11 @@ internal sealed class FakeRemoteApi : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         app = builder.Build();
-        app.MapPost("/login", () => Results.Json(new { success = true, token = CreateToken(Interlocked.Increment(ref logins)) }));
+        app.MapPost("/login", async (HttpRequest request) =>
+        {
+            LoginBodies.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
+            return Results.Json(new { success = true, token = CreateToken(Interlocked.Increment(ref logins)) });
+        });
         app.MapPost("/refresh", () => Results.Json(new { success = true, token = CreateToken(0) }));
         app.MapPost("/orders", async (HttpRequest request) =>
         {
@@ -38,6 +42,8 @@ internal sealed class FakeRemoteApi : IAsyncDisposable
     }
 
     public int Logins => logins;
+
+    public ConcurrentQueue<string> LoginBodies { get; } = new();
 
     public ConcurrentQueue<(string Authorization, string Body)> Orders { get; } = new();
 

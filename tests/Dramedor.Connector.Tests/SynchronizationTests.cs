@@ -16,12 +16,14 @@ public class SynchronizationTests
     {
         using var folder = new WorkflowFolder();
         await using var api = await FakeRemoteApi.StartAsync();
-        folder.AddWorkflow("orders.yaml", "orders", api.Url, NewOrders);
+        folder.AddWorkflow("orders.yaml", "orders", api.Url, NewOrders, password: "{{ secrets.R2_PASSWORD }}");
         await using var app = Program.BuildApp(["--Ui:Enabled=false", $"--Workflows:Path={folder.Path}"]);
+        app.Services.GetRequiredService<ISecretStore>().Set("R2_PASSWORD", "R2-haslo");
 
         await app.Services.GetRequiredService<SynchronizationService>().RunWorkflowAsync("orders.yaml", CancellationToken.None);
 
         Assert.Equal(1, api.Logins);
+        Assert.Contains("\"password\":\"R2-haslo\"", api.LoginBodies.Single());
         Assert.Equal(2, api.Orders.Count);
         Assert.All(api.Orders, order => Assert.Equal("Bearer " + FakeRemoteApi.CreateToken(1), order.Authorization));
         Assert.Equal(

@@ -47,7 +47,7 @@ public sealed class WorkflowDefinitionTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => editor.ReadAsync("../orders.yaml"));
         await Assert.ThrowsAsync<ArgumentException>(() => editor.SaveAsync("orders.txt", saved));
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => editor.SaveAsync("orders.yaml", saved.Replace("password: secret", "password: \"{{ secrets.NoSuchSecret }}\"")));
+            () => editor.SaveAsync("orders.yaml", saved.Replace("password: 'secret'", "password: '{{ secrets.NoSuchSecret }}'")));
         Assert.Equal("Brakuje sekretu 'NoSuchSecret'. Utwórz go w panelu Sekrety.", missing.Message);
         Assert.Equal("Workflow wymaga pól: name, source i transport.", editor.Validate("name: x\nsource:\n  query: SELECT 1\n"));
         Assert.Equal(saved, await editor.ReadAsync("orders.yaml"));

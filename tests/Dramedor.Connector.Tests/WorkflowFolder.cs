@@ -24,7 +24,8 @@ internal sealed class WorkflowFolder : IDisposable
     /// Writes a workflow that sends each row of the source query to /orders and records the
     /// result in the orders table.
     /// </summary>
-    public void AddWorkflow(string fileName, string name, string apiUrl, string sourceQuery, bool enabled = true) =>
+    public void AddWorkflow(string fileName, string name, string apiUrl, string sourceQuery, bool enabled = true,
+        string password = "secret") =>
         File.WriteAllText(System.IO.Path.Combine(Path, fileName), $$$"""
             name: {{{name}}}
             enabled: {{{enabled.ToString().ToLowerInvariant()}}}
@@ -36,7 +37,7 @@ internal sealed class WorkflowFolder : IDisposable
               loginEndpoint: "{{{apiUrl}}}/login"
               refreshEndpoint: "{{{apiUrl}}}/refresh"
               username: connector
-              password: secret
+              password: '{{{password}}}'
               companyId: 1
             source:
               query: "{{{sourceQuery}}}"

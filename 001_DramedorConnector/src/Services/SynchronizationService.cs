@@ -87,7 +87,6 @@ public sealed class SynchronizationService : ISynchronizationService
     private async Task RunAsync(WorkflowDefinition definition, CancellationToken cancellationToken)
     {
         using var database = WorkflowDatabaseContext.Push(definition.Database.ConnectionString);
-        using var api = WorkflowApiContext.Push(definition.Api);
 
         var batchSize = definition.BatchSize ?? _workerOptions.BatchSize;
         var timeoutSeconds = definition.TimeoutSeconds ?? _workerOptions.RequestTimeoutSeconds;
@@ -113,6 +112,17 @@ public sealed class SynchronizationService : ISynchronizationService
         {
             variables[name] = value;
         }
+
+        // The api section may hold placeholders, e.g. {{ secrets.R2_PASSWORD }}, rendered for the login.
+        using var api = WorkflowApiContext.Push(new WorkflowApiOptions
+        {
+            LoginEndpoint = await _templateRenderer.RenderStringAsync(definition.Api.LoginEndpoint, context, cancellationToken),
+            RefreshEndpoint = await _templateRenderer.RenderStringAsync(definition.Api.RefreshEndpoint, context, cancellationToken),
+            Username = await _templateRenderer.RenderStringAsync(definition.Api.Username, context, cancellationToken),
+            Password = await _templateRenderer.RenderStringAsync(definition.Api.Password, context, cancellationToken),
+            CompanyId = definition.Api.CompanyId,
+            LoginReason = definition.Api.LoginReason
+        });
 
         var sourceParameters = await _templateRenderer.RenderParametersAsync(definition.Source.Parameters, context, cancellationToken);
         var rows = (await _sqlExecutionRepository.QueryRowsAsync(definition.Source.Query, sourceParameters, cancellationToken))
