@@ -20,6 +20,10 @@ public sealed class SynchronizationService : ISynchronizationService
     private readonly ILogger<SynchronizationService> _logger;
     private readonly ConcurrentDictionary<string, WorkflowSchedule> _schedules = new(StringComparer.OrdinalIgnoreCase);
 
+    // A workflow due within this slack of the pass's start runs in that pass, so the worker's
+    // one-minute timer and its jitter do not push it to the next pass.
+    private static readonly TimeSpan DueSlack = TimeSpan.FromSeconds(5);
+
     public SynchronizationService(
         IWorkflowDefinitionProvider definitionProvider,
         ISqlExecutionRepository sqlExecutionRepository,
@@ -52,15 +56,16 @@ public sealed class SynchronizationService : ISynchronizationService
 
     /// <summary>
     /// Runs every enabled workflow that is due. A failed workflow waits InitialBackoffSeconds,
-    /// doubled with each further failure up to MaxBackoffMinutes; the others go on.
+    /// doubled with each further failure up to MaxBackoffMinutes; the others go on. Intervals and
+    /// backoffs count from the start of the pass.
     /// </summary>
     public async Task SynchronizeAsync(CancellationToken cancellationToken)
     {
+        var startedAtUtc = DateTime.UtcNow;
         foreach (var definition in await _definitionProvider.GetDefinitionsAsync(cancellationToken))
         {
             var schedule = _schedules.GetOrAdd(definition.Name, _ => new WorkflowSchedule());
-            var startedAtUtc = DateTime.UtcNow;
-            if (!definition.Enabled || startedAtUtc < schedule.NextRunUtc)
+            if (!definition.Enabled || startedAtUtc + DueSlack < schedule.NextRunUtc)
             {
                 continue;
             }
