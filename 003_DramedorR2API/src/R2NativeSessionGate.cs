@@ -49,9 +49,10 @@ public static class R2NativeSessionGate
 
     private static void SetSessionDirectory(R2Session session)
     {
-        // A session whose folder is gone keeps the previous context instead of failing.
+        // A session whose folder is gone (for example removed by the cleanup) gets it back, so the
+        // operation never runs in the previous session's context.
         if (!Directory.Exists(session.DirectoryPath))
-            return;
+            Directory.CreateDirectory(session.DirectoryPath);
 
         Environment.CurrentDirectory = session.DirectoryPath;
         R2PAPI10session.SetEnv(session.DirectoryPath);

@@ -38,28 +38,36 @@ public sealed class R2WorkerServer
             // maxNumberOfServerInstances is 1 and CurrentUserOnly limits clients to the same user
             // account.
             await server.WaitForConnectionAsync();
-            using var reader = new StreamReader(server, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
-            // AutoFlush makes each response line reach the client at once; without it the client
-            // could wait on buffered output. The encoding omits a BOM so the first line stays
-            // valid JSON.
-            using var writer = new StreamWriter(server, new System.Text.UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
-
-            // A null line means the client closed the pipe, which ends this connection.
-            while (await reader.ReadLineAsync() is { } line)
+            try
             {
-                R2WorkerResponse response;
-                try
+                using var reader = new StreamReader(server, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+                // AutoFlush makes each response line reach the client at once; without it the client
+                // could wait on buffered output. The encoding omits a BOM so the first line stays
+                // valid JSON.
+                using var writer = new StreamWriter(server, new System.Text.UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
+
+                // A null line means the client closed the pipe, which ends this connection.
+                while (await reader.ReadLineAsync() is { } line)
                 {
-                    var request = JsonSerializer.Deserialize<R2WorkerRequest>(line, JsonOptions) ?? throw new InvalidDataException("Brak komendy workera.");
-                    response = controller.Execute(request);
+                    R2WorkerResponse response;
+                    try
+                    {
+                        var request = JsonSerializer.Deserialize<R2WorkerRequest>(line, JsonOptions) ?? throw new InvalidDataException("Brak komendy workera.");
+                        response = controller.Execute(request);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Any failure, including malformed JSON, becomes a 500 response line, so the
+                        // loop keeps serving the same connection.
+                        response = new R2WorkerResponse(500, JsonSerializer.Serialize(new { success = false, error = ex.Message }, JsonOptions));
+                    }
+                    await writer.WriteLineAsync(JsonSerializer.Serialize(response, JsonOptions));
                 }
-                catch (Exception ex)
-                {
-                    // Any failure, including malformed JSON, becomes a 500 response line, so the
-                    // loop keeps serving the same connection.
-                    response = new R2WorkerResponse(500, JsonSerializer.Serialize(new { success = false, error = ex.Message }, JsonOptions));
-                }
-                await writer.WriteLineAsync(JsonSerializer.Serialize(response, JsonOptions));
+            }
+            catch (IOException)
+            {
+                // The client closed the pipe without reading its response (for example after its
+                // timeout), so the write or the flush on dispose fails; only this connection ends.
             }
         }
     }

@@ -46,6 +46,43 @@ public class WorkerTests
     }
 
     [Fact]
+    public async Task WorkerKeepsServingAfterAClientLeavesWithoutReadingTheResponse()
+    {
+        var pipeName = "dramedor-test-" + Guid.NewGuid().ToString("N")[..8];
+        var request = new R2WorkerRequest("session.test", "{}");
+        _ = Task.Run(() => new R2WorkerServer(pipeName, "unknown-session").RunAsync());
+        await using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await pipe.ConnectAsync((int)Timeout.TotalMilliseconds);
+            await pipe.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, JsonSerializerOptions.Web) + "\n"));
+        }
+
+        Assert.Equal(401, new R2WorkerClient(pipeName).Send(request, Timeout).StatusCode);
+    }
+
+    [Fact]
+    public void GateRunsEachOperationInItsOwnSessionFolderEvenAfterTheFolderWasRemoved()
+    {
+        TestConfiguration.ConfigureWorkers(1);
+        var previousDirectory = Environment.CurrentDirectory;
+        var first = new R2Session(Guid.NewGuid().ToString("N"), "jan", DateTime.UtcNow);
+        var removed = new R2Session(Guid.NewGuid().ToString("N"), "ewa", DateTime.UtcNow);
+        try
+        {
+            Directory.CreateDirectory(first.DirectoryPath);
+            R2NativeSessionGate.Execute(first, () => true);
+
+            Assert.Equal(removed.DirectoryPath, R2NativeSessionGate.Execute(removed, () => Environment.CurrentDirectory));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = previousDirectory;
+            ManageSessions.Delete(first);
+            ManageSessions.Delete(removed);
+        }
+    }
+
+    [Fact]
     public void RegistryExpiresIdleSessionsAndTouchKeepsActiveOnes()
     {
         var active = Guid.NewGuid().ToString("N");
