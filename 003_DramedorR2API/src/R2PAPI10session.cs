@@ -184,10 +184,11 @@ namespace Dramedor.R2API {
         public static extern byte SetTableFieldAsBoolean(int Handle, [MarshalAs(UnmanagedType.LPWStr)] string Name, bool Value);
 
         /// <summary>
-        /// The native setter is declared as returning bool here, while the other setters return
-        /// byte.
+        /// The native setter returns one byte like the other setters; it is marshaled as a one-byte
+        /// bool.
         /// </summary>
         [DllImport(path, EntryPoint = "SetTableFieldAsDate")]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static extern bool _SetTableFieldAsDate(int Handle, [MarshalAs(UnmanagedType.LPWStr)] string Name, double Value);
 
         [DllImport(path)]

@@ -214,7 +214,12 @@ namespace Dramedor.R2API.Controllers
                 return BadRequest(new { success = false, error = firstSessionValue });
             }
 
-            int tableHandle = R2PAPI10session.OpenTableEx(tableFieldsBody.tableName.Trim(), false, tableFieldsBody.filter ?? "");
+            if (!IsSelfContainedFilter(tableFieldsBody.filter))
+            {
+                return BadRequest(new { success = false, error = "Nieprawidłowy filtr" });
+            }
+            string appliedFilter = AppendRightsFilter(shortToken!, tableFieldsBody.tableName.Trim(), tableFieldsBody.filter);
+            int tableHandle = R2PAPI10session.OpenTableEx(tableFieldsBody.tableName.Trim(), false, appliedFilter);
             if (tableHandle == 0)
             {
                 return BadRequest(new { success = false, error = R2PAPI10session.ShowLastError() });
