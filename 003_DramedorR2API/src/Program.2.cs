@@ -12,7 +12,7 @@ namespace Dramedor.R2API
         /// <summary>
         /// Shows the menu until the operator picks an option. Returns true only when an update was
         /// downloaded and scheduled, so the caller restarts instead of starting the service.
-        /// Returns false for option 4.
+        /// Returns false for option 4 and at end of input.
         /// </summary>
         public static async Task<bool> RunAsync(
             FtpApplicationUpdater updater,
@@ -30,8 +30,8 @@ namespace Dramedor.R2API
                 Console.WriteLine("4. Uruchom");
                 Console.Write("Wybierz opcję: ");
 
-                // ReadLine returns null at end of input. The null then falls to the default branch
-                // and the menu repeats.
+                // ReadLine returns null at end of input. No option can be read any more, so the null
+                // starts the program like option 4, as it starts when the input is redirected.
                 switch (Console.ReadLine()?.Trim())
                 {
                     case "1":
@@ -53,6 +53,7 @@ namespace Dramedor.R2API
                         break;
 
                     case "4":
+                    case null:
                         return false;
                     default:
                         Console.WriteLine("Wybierz opcję od 1 do 4.");

@@ -36,7 +36,7 @@ public static class ConnectorStartupMenu
 
     /// <summary>
     /// Returns true when an update was scheduled and the process should stop instead of starting,
-    /// and false for option 4.
+    /// and false for option 4 or at end of input.
     /// </summary>
     private static async Task<bool> RunWithUpdateAsync(
         FtpApplicationUpdater? updater,
@@ -55,8 +55,8 @@ public static class ConnectorStartupMenu
             Console.WriteLine("3. Pobierz i zainstaluj aktualizację");
             Console.WriteLine("4. Uruchom");
             Console.Write("Wybierz opcję: ");
-            // ReadLine returns null at end of input; null falls through to the default branch, so
-            // the loop prompts again.
+            // ReadLine returns null at end of input; no option can be read any more, so null starts
+            // the Connector like option 4.
             var choice = Console.ReadLine()?.Trim();
             switch (choice)
             {
@@ -76,6 +76,7 @@ public static class ConnectorStartupMenu
                     }
                     break;
                 case "4":
+                case null:
                     return false;
                 default:
                     Console.WriteLine("Wybierz opcję od 1 do 4.");
@@ -154,6 +155,7 @@ public static class ConnectorStartupMenu
                     DeleteSecretFromConsole(secretStore);
                     break;
                 case "4":
+                case null:
                     return;
                 default:
                     Console.WriteLine("Wybierz opcję od 1 do 4.");
