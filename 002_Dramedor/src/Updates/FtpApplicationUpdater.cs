@@ -136,8 +136,11 @@ public sealed class FtpApplicationUpdater(FtpUpdateOptions options, string appli
         string scriptPath = Path.Combine(Path.GetDirectoryName(stagingPath)!, "install-update.cmd");
         string sourcePath = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         const string preservedFiles = " /XF appsettings.json appsettings.*.json license.json";
+        // The script is written as UTF-8 (Encoding.Default), so it switches cmd to UTF-8 before the
+        // lines that hold paths; cmd would otherwise read them in the OEM code page.
         string script = string.Join(Environment.NewLine,
             "@echo off",
+            "chcp 65001 >nul",
             ":wait",
             $"tasklist /FI \"PID eq {current.Id}\" /NH | findstr /R \"\\<{current.Id}\\>\" >nul",
             "if not errorlevel 1 (timeout /t 1 /nobreak >nul & goto wait)",
