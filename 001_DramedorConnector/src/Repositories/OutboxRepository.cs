@@ -15,8 +15,16 @@ public sealed class OutboxRepository : IOutboxRepository
     private readonly IOptions<DatabaseOptions> databaseOptions;
 
     /// <summary>
+    /// A row still Processing this long after its reservation was left by a worker that stopped
+    /// before marking it sent or failed, so it is reserved again. It is longer than a default batch
+    /// takes when every request times out (100 rows of 30 s).
+    /// </summary>
+    private static readonly TimeSpan StaleLockTimeout = TimeSpan.FromHours(1);
+
+    /// <summary>
     /// UPDLOCK with READPAST lets concurrent workers skip rows another worker holds, so no row is
-    /// reserved twice; ROWLOCK keeps the locks narrow.
+    /// reserved twice; ROWLOCK keeps the locks narrow. Processing rows whose lock is stale are
+    /// reserved again.
     /// </summary>
     private const string ReserveBatchSql = """
 ;WITH candidate AS
@@ -28,8 +36,9 @@ public sealed class OutboxRepository : IOutboxRepository
         o.RetryCount,
         o.CreatedAt
     FROM dbo.Outbox AS o WITH (UPDLOCK, READPAST, ROWLOCK)
-    WHERE o.Status IN (@PendingStatus, @FailedStatus)
-      AND (o.NextAttemptAt IS NULL OR o.NextAttemptAt <= @UtcNow)
+    WHERE (o.Status IN (@PendingStatus, @FailedStatus)
+      AND (o.NextAttemptAt IS NULL OR o.NextAttemptAt <= @UtcNow))
+       OR (o.Status = @ProcessingStatus AND o.LockedAt <= @StaleLockedAt)
     ORDER BY o.CreatedAt, o.Id
 )
 UPDATE candidate
@@ -105,6 +114,7 @@ WHERE Id = @OutboxId;
                     BatchSize = batchSize,
                     WorkerInstance = workerInstance,
                     UtcNow = utcNow,
+                    StaleLockedAt = utcNow - StaleLockTimeout,
                     PendingStatus = "Pending",
                     FailedStatus = "Failed",
                     ProcessingStatus = "Processing",

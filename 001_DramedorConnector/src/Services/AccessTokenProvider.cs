@@ -28,10 +28,12 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
     public async Task<string> GetAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken)
     {
         // This fast path runs without the lock. Concurrent callers holding a valid token never
-        // wait.
-        if (!forceRefresh && HasUsableToken())
+        // wait. The token is read once, so an Invalidate on another thread cannot clear it between
+        // the check and the return.
+        string? token = _token;
+        if (!forceRefresh && HasUsableToken(token))
         {
-            return _token!;
+            return token!;
         }
 
         await _syncLock.WaitAsync(cancellationToken);
@@ -39,18 +41,18 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
         {
             // The check is repeated after acquiring the lock, so callers that queued behind a
             // refresh reuse its result instead of refreshing again.
-            if (!forceRefresh && HasUsableToken())
+            token = _token;
+            if (!forceRefresh && HasUsableToken(token))
             {
-                return _token!;
+                return token!;
             }
 
             // A forced refresh skips the refresh call and goes straight to full authentication.
-            if (!forceRefresh && !string.IsNullOrWhiteSpace(_token))
+            if (!forceRefresh && !string.IsNullOrWhiteSpace(token))
             {
                 try
                 {
-                    _token = await _authenticationClient.RefreshAsync(_token, cancellationToken);
-                    return _token!;
+                    return _token = await _authenticationClient.RefreshAsync(token, cancellationToken);
                 }
                 catch (TokenRefreshRejectedException ex)
                 {
@@ -58,8 +60,7 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
                 }
             }
 
-            _token = await _authenticationClient.AuthenticateAsync(cancellationToken);
-            return _token!;
+            return _token = await _authenticationClient.AuthenticateAsync(cancellationToken);
         }
         finally
         {
@@ -77,12 +78,12 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
         _token = null;
     }
 
-    private bool HasUsableToken()
+    private static bool HasUsableToken(string? token)
     {
         // A token without a readable exp claim never counts as usable, so every call would go
         // through the refresh path.
-        return !string.IsNullOrWhiteSpace(_token)
-               && TryGetExpiration(_token, out DateTimeOffset expiration)
+        return !string.IsNullOrWhiteSpace(token)
+               && TryGetExpiration(token, out DateTimeOffset expiration)
                && expiration > DateTimeOffset.UtcNow.Add(RefreshThreshold);
     }
 

@@ -131,12 +131,13 @@ public class Workflows : ComponentBase, IDisposable
             return content;
         }
 
-        // The old value is quoted only if it began with a quote. Either kind of quote is rewritten
-        // as a double-quoted string, with backslashes escaped first and then double quotes. For
-        // example, a"b becomes "a\"b".
+        // The value is quoted if the old one began with a quote, or if it holds a colon, a hash or
+        // a line break, which would change the YAML unquoted. Either kind of quote is rewritten as
+        // a double-quoted string, with backslashes escaped first, then double quotes and line
+        // breaks. For example, a"b becomes "a\"b".
         var suffix = lines[line][(colon + 1)..].TrimStart();
-        var encoded = suffix.StartsWith('"') || suffix.StartsWith('\'')
-            ? "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""
+        var encoded = suffix.StartsWith('"') || suffix.StartsWith('\'') || value.IndexOfAny([':', '#', '\n']) >= 0
+            ? "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\""
             : value;
 
         // Everything after the colon, including any trailing comment, is replaced. Indentation and
