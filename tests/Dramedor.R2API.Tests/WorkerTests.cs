@@ -8,8 +8,14 @@ public class WorkerTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
+    /// <summary>
+    /// On Unix a pipe instance is a listening socket: a client that connects before the worker has
+    /// closed the previous instance is reset, so the next client waits for that first.
+    /// </summary>
+    private static Task NextConnection() => Task.Delay(500);
+
     [Fact]
-    public void WorkerPipeAnswersPerSessionAndOperation()
+    public async Task WorkerPipeAnswersPerSessionAndOperation()
     {
         var pipeName = "dramedor-test-" + Guid.NewGuid().ToString("N")[..8];
         var sessionId = Guid.NewGuid().ToString("N");
@@ -21,6 +27,7 @@ public class WorkerTests
 
         Assert.True(R2SessionRegistry.TryGetActiveSession(sessionId, out var session));
         session!.LastActivityUtc = DateTime.UtcNow - R2SessionRegistry.IdleTimeout - TimeSpan.FromMinutes(1);
+        await NextConnection();
         var expired = client.Send(new R2WorkerRequest("no.such.operation", "{}"), Timeout);
         Assert.Equal(401, expired.StatusCode);
         Assert.Equal("Sesja R2 wygasła", JsonDocument.Parse(expired.Payload).RootElement.GetProperty("error").GetString());
@@ -57,6 +64,7 @@ public class WorkerTests
             await pipe.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, JsonSerializerOptions.Web) + "\n"));
         }
 
+        await NextConnection();
         Assert.Equal(401, new R2WorkerClient(pipeName).Send(request, Timeout).StatusCode);
     }
 
@@ -76,9 +84,9 @@ public class WorkerTests
         }
         finally
         {
-            Environment.CurrentDirectory = previousDirectory;
             ManageSessions.Delete(first);
             ManageSessions.Delete(removed);
+            Environment.CurrentDirectory = previousDirectory;
         }
     }
 
