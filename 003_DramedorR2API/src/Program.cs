@@ -12,7 +12,7 @@ namespace Dramedor.R2API;
 
 public class Program
 {
-    public static string GenerateKey(System.Int32 keySizeInBytes)
+    public static string GenerateKey(int keySizeInBytes)
     {
         byte[] randomBytes = RandomNumberGenerator.GetBytes(keySizeInBytes);
         return Convert.ToBase64String(randomBytes);
@@ -22,7 +22,7 @@ public class Program
     /// Signing key is random per process start, so tokens issued before a restart no longer
     /// validate.
     /// </summary>
-    public static SymmetricSecurityKey keypass =
+    public static SymmetricSecurityKey SigningKey =
         (SymmetricSecurityKey)GetIssuerSigningKey();
     public static SecurityKey GetIssuerSigningKey()
     {
@@ -118,7 +118,7 @@ public class Program
                     options.TokenValidationParameters = new TokenValidationParameters
                     {
                         ValidateIssuerSigningKey = true,
-                        IssuerSigningKey = keypass,
+                        IssuerSigningKey = SigningKey,
                         ValidateIssuer = true,
                         ValidIssuer = "Dramedor",
                         ValidateAudience = true,

@@ -21,8 +21,7 @@ namespace Dramedor.R2API {
         }
 
         public static string ShowApiEnvironment() {
-            string env = Environment.CurrentDirectory.ToString();
-            return env;
+            return Environment.CurrentDirectory;
         }
 
         [DllImport(path)]

@@ -34,7 +34,7 @@ public static class R2WorkerManager
     private static int MaxWorkers => options.MaxWorkers;
     private static TimeSpan RequestTimeout => TimeSpan.FromSeconds(options.TimeoutSeconds);
 
-    public static void Configure(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    public static void Configure(IConfiguration configuration)
     {
         var configured = configuration.GetSection("R2Worker").Get<R2WorkerOptions>() ?? new();
         diagnosticsOptions = configuration.GetSection("Diagnostics").Get<DiagnosticsOptions>() ?? new();
@@ -47,7 +47,7 @@ public static class R2WorkerManager
         };
     }
 
-    internal static void SetLogger(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
+    internal static void SetLogger(ILoggerFactory loggerFactory)
     {
         logger = loggerFactory.CreateLogger("Dramedor.R2API.R2WorkerManager");
     }
@@ -288,7 +288,7 @@ public static class R2WorkerManager
 
     private static readonly DateTime StartedAtUtc = DateTime.UtcNow;
     private static readonly ConcurrentQueue<DateTime> RecentErrors = new();
-    private static Microsoft.Extensions.Logging.ILogger? logger;
+    private static ILogger? logger;
     private static DiagnosticsOptions diagnosticsOptions = new();
     private static int reservedWorkerSlots;
     private static long totalOperations;

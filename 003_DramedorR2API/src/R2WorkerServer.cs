@@ -129,8 +129,8 @@ public sealed class R2WorkerServer
             R2SessionRegistry.TryGetActiveSession(sessionId, out var session);
             return R2NativeSessionGate.Execute<IActionResult>(session, () =>
             {
-                ManageSessions.ReadOrCreate(sessionId, login.Firma, null, null, out _, out var message, out var created, out _);
-                if (created != true)
+                ManageSessions.ReadOrCreate(sessionId, login.Firma, null, null, out _, out var message, out var success, out _);
+                if (success != true)
                 {
                     return new UnauthorizedObjectResult(new { success = false, error = message });
                 }
@@ -149,9 +149,9 @@ public sealed class R2WorkerServer
                 }
                 try
                 {
-                    return TryStoreLoggedUserDataInSession(FirmT, login.Username, sessionId, out var dateError)
+                    return TryStoreLoggedUserDataInSession(FirmT, login.Username, sessionId, out var storeError)
                         ? new OkObjectResult(new { success = true })
-                        : new BadRequestObjectResult(new { success = false, error = dateError });
+                        : new BadRequestObjectResult(new { success = false, error = storeError });
                 }
                 finally
                 {

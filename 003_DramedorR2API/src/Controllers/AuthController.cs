@@ -57,8 +57,8 @@ public sealed class AuthController : R2OperationsControllerBase
         {
             return R2NativeSessionGate.Execute<IActionResult>(nativeSession, () =>
             {
-                ManageSessions.ReadOrCreate(sessionId, firma, null, null, out _, out var message, out var created, out _);
-                if (created != true)
+                ManageSessions.ReadOrCreate(sessionId, firma, null, null, out _, out var message, out var success, out _);
+                if (success != true)
                 {
                     return Unauthorized(new { error = message });
                 }
@@ -86,9 +86,9 @@ public sealed class AuthController : R2OperationsControllerBase
                 }
                 try
                 {
-                    if (!TryStoreLoggedUserDataInSession(FirmT, username, sessionId, out var dateError))
+                    if (!TryStoreLoggedUserDataInSession(FirmT, username, sessionId, out var storeError))
                     {
-                        return BadRequest(new { success = false, error = dateError });
+                        return BadRequest(new { success = false, error = storeError });
                     }
                     loggedIn = true;
                     return Ok(new { success = true, token = newToken });

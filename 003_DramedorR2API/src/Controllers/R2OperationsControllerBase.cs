@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Security.Claims;
 using System.Text.RegularExpressions;
 using System.Text.Json;
-using Dramedor.R2API.Controllers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
@@ -45,21 +44,21 @@ namespace Dramedor.R2API.Controllers
                 return ForwardToWorker("pracownicy.search", pracownicyBody);
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
 
-            CheckHandlesStatus handlesToOpen = new CheckHandlesStatus();
-            handlesToOpen.handlesToOpen = new List<string>() { "PracT", "ZatrT" };
-            handlesToOpen.handlesToRefresh = new List<string>() { "PracT", "ZatrT" };
+            ManageSessions.ReadOrCreate(
+                shortToken!,
+                pracownicyBody.firma,
+                new List<string>() { "PracT", "ZatrT" },
+                new List<string>() { "PracT", "ZatrT" },
+                out _, out string errorMessage, out bool? success, out _);
 
-            ManageSessions.ReadOrCreate(shortToken!, pracownicyBody.firma, handlesToOpen.handlesToOpen, handlesToOpen.handlesToRefresh,
-                out string firstSessionFile, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
-
-            if (sessionIsNew == false)
+            if (success == false)
             {
                 var customResponse = new
                 {
                     success = false,
-                    error = firstSessionValue
+                    error = errorMessage
                 };
                 return BadRequest(customResponse);
             }
@@ -118,22 +117,18 @@ namespace Dramedor.R2API.Controllers
                 return BadRequest(new { success = false, error = "Nie określono pól do aktualizacji" });
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
-
-            CheckHandlesStatus handlesToOpen = new CheckHandlesStatus();
-            handlesToOpen.handlesToOpen = new List<string>() { "PracT" };
-            handlesToOpen.handlesToRefresh = new List<string>() { "PracT" };
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
 
             ManageSessions.ReadOrCreate(
                 shortToken!,
                 updatePracownikBody.firma,
-                handlesToOpen.handlesToOpen,
-                handlesToOpen.handlesToRefresh,
-                out _, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                new List<string>() { "PracT" },
+                new List<string>() { "PracT" },
+                out _, out string errorMessage, out bool? success, out _);
 
-            if (sessionIsNew == false)
+            if (success == false)
             {
-                return BadRequest(new { success = false, error = firstSessionValue });
+                return BadRequest(new { success = false, error = errorMessage });
             }
 
             if (!HasTablePermission(shortToken, "PRACOWNICY", "F6"))
@@ -200,18 +195,18 @@ namespace Dramedor.R2API.Controllers
                 return BadRequest(new { success = false, error = "Nie określono nazwy tabeli" });
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
 
             ManageSessions.ReadOrCreate(
                 shortToken!,
                 tableFieldsBody.firma,
                 null,
                 null,
-                out _, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                out _, out string errorMessage, out bool? success, out _);
 
-            if (sessionIsNew == false)
+            if (success == false)
             {
-                return BadRequest(new { success = false, error = firstSessionValue });
+                return BadRequest(new { success = false, error = errorMessage });
             }
 
             if (!IsSelfContainedFilter(tableFieldsBody.filter))
@@ -264,7 +259,7 @@ namespace Dramedor.R2API.Controllers
             }
 
             int recordLimit = GetTableSearchLimit(tableSearchBody.limit);
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
             string tableName = tableSearchBody.tableName.Trim();
 
             ManageSessions.ReadOrCreate(
@@ -272,21 +267,18 @@ namespace Dramedor.R2API.Controllers
                 tableSearchBody.firma,
                 null,
                 null,
-                out _, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                out _, out string errorMessage, out bool? success, out _);
 
-            if (sessionIsNew == false)
+            if (success == false)
             {
-                return BadRequest(new { success = false, error = firstSessionValue });
+                return BadRequest(new { success = false, error = errorMessage });
             }
 
-            string? shortTokenForFilter = shortToken;
-            string? tableNameForFilter = tableName;
-            string? requestFilter = tableSearchBody.filter;
-            if (!IsSelfContainedFilter(requestFilter))
+            if (!IsSelfContainedFilter(tableSearchBody.filter))
             {
                 return BadRequest(new { success = false, error = "Nieprawidłowy filtr" });
             }
-            string appliedFilter = AppendRightsFilter(shortTokenForFilter!, tableNameForFilter!, requestFilter);
+            string appliedFilter = AppendRightsFilter(shortToken!, tableName, tableSearchBody.filter);
             int tableHandle = R2PAPI10session.OpenTableEx(tableName, true, appliedFilter);
             if (tableHandle == 0)
             {
@@ -319,18 +311,16 @@ namespace Dramedor.R2API.Controllers
 
                     if (R2TableOpenPolicy.RequiresEmployeeContext(requiredParameters))
                     {
-                        string? employeeToken = shortToken;
-                        int employeeSessionSource = tableSearchBody.firma;
                         ManageSessions.ReadOrCreate(
-                            employeeToken!,
-                            employeeSessionSource,
+                            shortToken!,
+                            tableSearchBody.firma,
                             new List<string> { "PracT", "ZatrT" },
                             null,
-                            out _, out string employeeSessionResult, out bool? employeeSessionIsNew, out _);
+                            out _, out string employeeErrorMessage, out bool? employeeSuccess, out _);
 
-                        if (employeeSessionIsNew != true)
+                        if (employeeSuccess != true)
                         {
-                            return BadRequest(new { success = false, error = employeeSessionResult });
+                            return BadRequest(new { success = false, error = employeeErrorMessage });
                         }
 
                         if (!R2SessionRegistry.TryGetActiveSession(shortToken, out R2Session? employeeSession) ||
@@ -429,18 +419,18 @@ namespace Dramedor.R2API.Controllers
                 return BadRequest(new { success = false, error = keyError });
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
 
             ManageSessions.ReadOrCreate(
                 shortToken!,
                 tableUpdateBody.firma,
                 null,
                 null,
-                out _, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                out _, out string errorMessage, out bool? success, out _);
 
-            if (sessionIsNew == false)
+            if (success == false)
             {
-                return BadRequest(new { success = false, error = firstSessionValue });
+                return BadRequest(new { success = false, error = errorMessage });
             }
 
             string tableName = tableUpdateBody.tableName.Trim();
@@ -526,18 +516,18 @@ namespace Dramedor.R2API.Controllers
                 return BadRequest(new { success = false, error = "Nie określono pól do zapisania" });
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
 
             ManageSessions.ReadOrCreate(
                 shortToken!,
                 tableInsertBody.firma,
                 null,
                 null,
-                out _, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                out _, out string errorMessage, out bool? success, out _);
 
-            if (sessionIsNew == false)
+            if (success == false)
             {
-                return BadRequest(new { success = false, error = firstSessionValue });
+                return BadRequest(new { success = false, error = errorMessage });
             }
 
             string tableName = tableInsertBody.tableName.Trim();
@@ -617,17 +607,17 @@ namespace Dramedor.R2API.Controllers
                 return BadRequest(new { success = false, error = keyError });
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
             ManageSessions.ReadOrCreate(
                 shortToken!,
                 tableDeleteBody.firma,
                 null,
                 null,
-                out _, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                out _, out string errorMessage, out bool? success, out _);
 
-            if (sessionIsNew == false)
+            if (success == false)
             {
-                return BadRequest(new { success = false, error = firstSessionValue });
+                return BadRequest(new { success = false, error = errorMessage });
             }
 
             string tableName = tableDeleteBody.tableName.Trim();
@@ -724,7 +714,7 @@ namespace Dramedor.R2API.Controllers
                     return Conflict(new { success = false, error = R2PAPI10session.ShowLastError() });
                 }
 
-                int ecpCount;
+                int kartaPracyXi;
                 bool pracLocate =
                 !string.IsNullOrWhiteSpace(rcpBody.kartaRcp) ?
                 R2PAPI10session.TableLocate(pracT, "NrKartyRCP", rcpBody.kartaRcp, false) != 0 :
@@ -776,14 +766,14 @@ namespace Dramedor.R2API.Controllers
                 CloseTableIfOpen(harmonogramT);
                 harmonogramT = 0;
 
-                if (rcpBody.rodzajRejestracji == 0)
+                if (rcpBody.rodzajRejestracji == RcpRegistrationFlow.Entry)
                 {
                     TrySelectOpenRecord(kartaPracyT, ecpT, registrationTime, (recordCount, _, lastRecordHasExit) =>
                         RcpRegistrationFlow.HasOpenRecord(recordCount, lastRecordHasExit),
                         out DateTime ecpDate);
-                    GetEcpRecordState(ecpT, ecpDate, out int ecpCount2, out int lastRegister, out bool lastRecordHasExit, out DateTime? lastEntry);
+                    GetEcpRecordState(ecpT, ecpDate, out int recordCount, out int lastRegister, out bool lastRecordHasExit, out DateTime? lastEntry);
 
-                    if (RcpRegistrationFlow.IsReturn(rcpBody.rodzajRejestracji, ecpCount2, lastRegister, lastRecordHasExit))
+                    if (RcpRegistrationFlow.IsReturn(rcpBody.rodzajRejestracji, recordCount, lastRegister, lastRecordHasExit))
                     {
                         if (R2PAPI10session.TableEdit(kartaPracyT) == 0)
                         {
@@ -794,8 +784,8 @@ namespace Dramedor.R2API.Controllers
                         R2PAPI10session.TablePost(ecpT);
                         R2PAPI10session.AnalyzeECP(ecpDate.Day);
                         R2PAPI10session.TableInsert(ecpT);
-                        ecpCount = R2PAPI10session.GetTableFieldAsInteger(kartaPracyT, "X_I");
-                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "X_I_KARTY", ecpCount);
+                        kartaPracyXi = R2PAPI10session.GetTableFieldAsInteger(kartaPracyT, "X_I");
+                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "X_I_KARTY", kartaPracyXi);
                         R2PAPI10session.SetTableFieldAsInteger(ecpT, "DZIEN", ecpDate.Day);
                         R2PAPI10session.SetTableFieldAsDate(ecpT, "GFWE", registrationTime);
                         if (rcpBody.nieSprawdzajHarmongramu)
@@ -804,14 +794,14 @@ namespace Dramedor.R2API.Controllers
                             R2PAPI10session.SetTableFieldAsDate(ecpT, "GZALWE", registrationTime);
                         }
                         R2PAPI10session.SetTableFieldAsInteger(ecpT, "RODZAJ", 1);
-                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "REJESTR", 0);
+                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "REJESTR", RcpRegistrationFlow.WorkRegister);
                         R2PAPI10session.SetTableFieldAsString(ecpT, "NR_CZYTNIKA", "API001");
                         R2PAPI10session.TablePost(ecpT);
                         R2PAPI10session.TablePost(kartaPracyT);
 
                         return Ok(new { success = true, harmonogram = nazwaHarmonogramu, msg = RcpRegistrationFlow.GetReturnName(lastRegister) + " został zarejestrowany" });
                     }
-                    else if (ecpCount2 == 0 | lastRecordHasExit)
+                    else if (recordCount == 0 | lastRecordHasExit)
                     {
                         if (R2PAPI10session.TableEdit(kartaPracyT) == 0)
                         {
@@ -819,8 +809,8 @@ namespace Dramedor.R2API.Controllers
                         }
 
                         R2PAPI10session.TableInsert(ecpT);
-                        ecpCount = R2PAPI10session.GetTableFieldAsInteger(kartaPracyT, "X_I");
-                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "X_I_KARTY", ecpCount);
+                        kartaPracyXi = R2PAPI10session.GetTableFieldAsInteger(kartaPracyT, "X_I");
+                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "X_I_KARTY", kartaPracyXi);
                         R2PAPI10session.SetTableFieldAsInteger(ecpT, "DZIEN", ecpDate.Day);
                         R2PAPI10session.SetTableFieldAsDate(ecpT, "GFWE", registrationTime);
                         if (rcpBody.nieSprawdzajHarmongramu)
@@ -829,7 +819,7 @@ namespace Dramedor.R2API.Controllers
                             R2PAPI10session.SetTableFieldAsDate(ecpT, "GZALWE", registrationTime);
                         }
                         R2PAPI10session.SetTableFieldAsInteger(ecpT, "RODZAJ", 1);
-                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "REJESTR", 0);
+                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "REJESTR", RcpRegistrationFlow.WorkRegister);
                         R2PAPI10session.SetTableFieldAsString(ecpT, "NR_CZYTNIKA", "API001");
                         R2PAPI10session.TablePost(ecpT);
                         R2PAPI10session.SetKPDay(1, ecpDate.Day, 1, 2);
@@ -849,7 +839,7 @@ namespace Dramedor.R2API.Controllers
                             return Conflict(new { success = false, error = $"Nie można zarejestrować wejścia" });
                     }
                 }
-                else if (rcpBody.rodzajRejestracji == 1) // wyjście
+                else if (rcpBody.rodzajRejestracji == RcpRegistrationFlow.Exit)
                 {
                     bool parNotEmpty;
                     parNotEmpty = TrySelectOpenRecord(kartaPracyT, ecpT, registrationTime, RcpRegistrationFlow.CanCloseWorkRecord, out DateTime ecpDate);
@@ -902,8 +892,8 @@ namespace Dramedor.R2API.Controllers
                         R2PAPI10session.TablePost(ecpT);
                         R2PAPI10session.AnalyzeECP(ecpDate.Day);
                         R2PAPI10session.TableInsert(ecpT);
-                        ecpCount = R2PAPI10session.GetTableFieldAsInteger(kartaPracyT, "X_I");
-                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "X_I_KARTY", ecpCount);
+                        kartaPracyXi = R2PAPI10session.GetTableFieldAsInteger(kartaPracyT, "X_I");
+                        R2PAPI10session.SetTableFieldAsInteger(ecpT, "X_I_KARTY", kartaPracyXi);
                         R2PAPI10session.SetTableFieldAsInteger(ecpT, "DZIEN", ecpDate.Day);
                         R2PAPI10session.SetTableFieldAsDate(ecpT, "GFWE", registrationTime);
                         R2PAPI10session.SetTableFieldAsInteger(ecpT, "RODZAJ", 1);
@@ -950,24 +940,23 @@ namespace Dramedor.R2API.Controllers
                 return ForwardToWorker("session.test", checkHandlesStatus);
             }
 
-            string? shortToken = GetShortHash(Request.Headers["Authorization"]!);
+            string? shortToken = GetShortToken(Request.Headers["Authorization"]!);
 
             ManageSessions.ReadOrCreate(
                 shortToken!,
                 checkHandlesStatus.firma,
                 checkHandlesStatus.handlesToOpen,
                 checkHandlesStatus.handlesToRefresh,
-                out string firstSessionFile, out string firstSessionValue, out bool? sessionIsNew, out string retMsg);
+                out string errorHeader, out string errorMessage, out bool? success, out string action);
 
-            R2Session? currentSession = null;
-            R2SessionRegistry.TryGetActiveSession(shortToken, out currentSession);
+            R2SessionRegistry.TryGetActiveSession(shortToken, out R2Session? currentSession);
 
             var response = new
             {
-                sessionIsNew,
-                firstSessionFile,
-                firstSessionValue,
-                retMsg,
+                sessionIsNew = success,
+                firstSessionFile = errorHeader,
+                firstSessionValue = errorMessage,
+                retMsg = action,
                 handles = currentSession?.Handles
             };
 
@@ -976,7 +965,7 @@ namespace Dramedor.R2API.Controllers
 
         protected string GenerateJwtToken(string username, string sessionId)
         {
-            SymmetricSecurityKey key = Program.keypass;
+            SymmetricSecurityKey key = Program.SigningKey;
             SigningCredentials creds = new SigningCredentials(key, "HS256");
 
             Claim[] claims = new Claim[]
@@ -1000,7 +989,7 @@ namespace Dramedor.R2API.Controllers
 
         private IActionResult ForwardToWorker(string operation, object body)
         {
-            string shortToken = User.FindFirst("sid")?.Value ?? GetShortHash(Request.Headers["Authorization"]!);
+            string shortToken = User.FindFirst("sid")?.Value ?? GetShortToken(Request.Headers["Authorization"]!);
 
             if (string.IsNullOrWhiteSpace(shortToken))
             {
@@ -1010,7 +999,7 @@ namespace Dramedor.R2API.Controllers
             return R2WorkerManager.Execute(shortToken, operation, body);
         }
 
-        public static string GetShortHash(string input)
+        public static string GetShortToken(string input)
         {
             string rawToken = input?.Trim() ?? string.Empty;
             if (rawToken.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
