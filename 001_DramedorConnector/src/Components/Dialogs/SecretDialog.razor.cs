@@ -19,8 +19,8 @@ public class SecretDialog : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<RadzenTemplateForm<SecretDialog.SecretForm>>(0);
-        __builder.AddComponentParameter(1, "Data", (object)form);
-        __builder.AddComponentParameter(2, "Submit", (object)EventCallback.Factory.Create<SecretDialog.SecretForm>((object)this, new Action<SecretDialog.SecretForm>(Save)));
+        __builder.AddComponentParameter(1, "Data", form);
+        __builder.AddComponentParameter(2, "Submit", EventCallback.Factory.Create<SecretDialog.SecretForm>(this, new Action<SecretDialog.SecretForm>(Save)));
         __builder.AddAttribute(3, "ChildContent", (RenderFragment<EditContext>)(context =>
         {
             return (RenderFragment)(__builder2 =>
@@ -30,24 +30,24 @@ public class SecretDialog : ComponentBase
                 __builder2.OpenElement(6, "label");
                 __builder2.AddMarkupContent(7, "Nazwa sekretu\n            ");
                 __builder2.OpenComponent<RadzenTextBox>(8);
-                __builder2.AddComponentParameter(9, "Name", (object)"Name");
-                __builder2.AddComponentParameter(10, "Placeholder", (object)"np. R2_PASSWORD");
-                __builder2.AddComponentParameter(11, "Style", (object)"width:100%");
-                __builder2.AddComponentParameter(12, "Value", (object)form.Name);
-                __builder2.AddComponentParameter(13, "ValueChanged", (object)EventCallback.Factory.Create<string>((object)this, RuntimeHelpers.CreateInferredEventCallback((object)this, (Action<string>)(__value => form.Name = __value), form.Name)));
-                __builder2.AddComponentParameter(14, "ValueExpression", (object)(Expression<Func<string>>)(() => form.Name));
+                __builder2.AddComponentParameter(9, "Name", "Name");
+                __builder2.AddComponentParameter(10, "Placeholder", "np. R2_PASSWORD");
+                __builder2.AddComponentParameter(11, "Style", "width:100%");
+                __builder2.AddComponentParameter(12, "Value", form.Name);
+                __builder2.AddComponentParameter(13, "ValueChanged", EventCallback.Factory.Create<string>(this, RuntimeHelpers.CreateInferredEventCallback(this, (Action<string>)(__value => form.Name = __value), form.Name)));
+                __builder2.AddComponentParameter(14, "ValueExpression", (Expression<Func<string>>)(() => form.Name));
                 __builder2.CloseComponent();
                 __builder2.CloseElement();
                 __builder2.AddMarkupContent(15, "\n        ");
                 __builder2.OpenElement(16, "label");
                 __builder2.AddMarkupContent(17, "Wartość\n            ");
                 __builder2.OpenComponent<RadzenPassword>(18);
-                __builder2.AddComponentParameter(19, "Name", (object)"Value");
-                __builder2.AddComponentParameter(20, "Placeholder", (object)"Wpisz wartość sekretu");
-                __builder2.AddComponentParameter(21, "Style", (object)"width:100%");
-                __builder2.AddComponentParameter(22, "Value", (object)form.Value);
-                __builder2.AddComponentParameter(23, "ValueChanged", (object)EventCallback.Factory.Create<string>((object)this, RuntimeHelpers.CreateInferredEventCallback((object)this, (Action<string>)(__value => form.Value = __value), form.Value)));
-                __builder2.AddComponentParameter(24, "ValueExpression", (object)(Expression<Func<string>>)(() => form.Value));
+                __builder2.AddComponentParameter(19, "Name", "Value");
+                __builder2.AddComponentParameter(20, "Placeholder", "Wpisz wartość sekretu");
+                __builder2.AddComponentParameter(21, "Style", "width:100%");
+                __builder2.AddComponentParameter(22, "Value", form.Value);
+                __builder2.AddComponentParameter(23, "ValueChanged", EventCallback.Factory.Create<string>(this, RuntimeHelpers.CreateInferredEventCallback(this, (Action<string>)(__value => form.Value = __value), form.Value)));
+                __builder2.AddComponentParameter(24, "ValueExpression", (Expression<Func<string>>)(() => form.Value));
                 __builder2.CloseComponent();
                 __builder2.CloseElement();
                 // The alert is rendered only after a failed save. Its sequence numbers stay
@@ -55,7 +55,7 @@ public class SecretDialog : ComponentBase
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     __builder2.OpenComponent<RadzenAlert>(25);
-                    __builder2.AddComponentParameter(26, "AlertStyle", (object)AlertStyle.Danger);
+                    __builder2.AddComponentParameter(26, "AlertStyle", AlertStyle.Danger);
                     __builder2.AddAttribute(27, "ChildContent", (RenderFragment)(__builder3 =>
                     {
                         __builder3.AddContent(28, error);
@@ -66,17 +66,17 @@ public class SecretDialog : ComponentBase
                 __builder2.OpenElement(29, "div");
                 __builder2.AddAttribute(30, "class", "dialog-actions");
                 __builder2.OpenComponent<RadzenButton>(31);
-                __builder2.AddComponentParameter(32, "Text", (object)"Anuluj");
-                __builder2.AddComponentParameter(33, "ButtonStyle", (object)ButtonStyle.Secondary);
-                __builder2.AddComponentParameter(34, "Click", (object)EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => DialogService.Close())));
+                __builder2.AddComponentParameter(32, "Text", "Anuluj");
+                __builder2.AddComponentParameter(33, "ButtonStyle", ButtonStyle.Secondary);
+                __builder2.AddComponentParameter(34, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() => DialogService.Close())));
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(35, "\n            ");
                 __builder2.OpenComponent<RadzenButton>(36);
-                __builder2.AddComponentParameter(37, "Text", (object)"Zapisz sekret");
-                __builder2.AddComponentParameter(38, "ButtonType", (object)ButtonType.Submit);
+                __builder2.AddComponentParameter(37, "Text", "Zapisz sekret");
+                __builder2.AddComponentParameter(38, "ButtonType", ButtonType.Submit);
                 // Submit stays disabled until both fields hold non-whitespace text. Secrets with a
                 // blank name or blank value cannot be submitted from here.
-                __builder2.AddComponentParameter(39, "Disabled", (object)(string.IsNullOrWhiteSpace(form.Name) || string.IsNullOrWhiteSpace(form.Value)));
+                __builder2.AddComponentParameter(39, "Disabled", string.IsNullOrWhiteSpace(form.Name) || string.IsNullOrWhiteSpace(form.Value));
                 __builder2.CloseComponent();
                 __builder2.CloseElement();
                 __builder2.CloseElement();
@@ -85,10 +85,10 @@ public class SecretDialog : ComponentBase
         __builder.CloseComponent();
     }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private DialogService DialogService { get; set; } = null!;
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private ISecretStore SecretStore { get; set; } = null!;
 
     private readonly SecretForm form = new();

@@ -55,20 +55,20 @@ public class WorkflowRunDialog : ComponentBase
         __builder.OpenElement(27, "div");
         __builder.AddAttribute(28, "class", "dialog-actions");
         __builder.OpenComponent<RadzenButton>(29);
-        __builder.AddComponentParameter(30, "Text", (object)"Zamknij");
-        __builder.AddComponentParameter(31, "ButtonStyle", (object)ButtonStyle.Secondary);
-        __builder.AddComponentParameter(32, "Click", (object)EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)(() => DialogService.CloseSide())));
+        __builder.AddComponentParameter(30, "Text", "Zamknij");
+        __builder.AddComponentParameter(31, "ButtonStyle", ButtonStyle.Secondary);
+        __builder.AddComponentParameter(32, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() => DialogService.CloseSide())));
         // While running is true, the dialog cannot be closed from this button.
-        __builder.AddComponentParameter(33, "Disabled", (object)running);
+        __builder.AddComponentParameter(33, "Disabled", running);
         __builder.CloseComponent();
         __builder.CloseElement();
         __builder.CloseElement();
     }
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private DialogService DialogService { get; set; } = null!;
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private SynchronizationService Synchronization { get; set; } = null!;
 
     [Parameter]

@@ -87,8 +87,7 @@ public class MainLayout : LayoutComponentBase
         // on the server, so DialogService calls from pages have somewhere to render even though
         // the layout itself is static.
         __builder.OpenComponent<RadzenComponents>(36);
-        var __typed_arg0 = RenderMode.InteractiveServer;
-        __builder.AddComponentRenderMode(__typed_arg0);
+        __builder.AddComponentRenderMode(RenderMode.InteractiveServer);
         __builder.CloseComponent();
     }
 }

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using Radzen;
 using Radzen.Blazor;
 using Dramedor.Connector.Services;
 
@@ -31,24 +34,24 @@ public class Logs : ComponentBase
         entries = [.. LogStore.GetEntries().Reverse()];
     }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "section");
         __builder.AddAttribute(1, "class", "page-heading");
         __builder.AddMarkupContent(2, "<div><h1>Logi</h1><p>Ostatnie wpisy z działania Connectora.</p></div>\n    ");
-        __builder.OpenComponent<global::Radzen.Blazor.RadzenButton>(3);
-        __builder.AddComponentParameter(4, "Text", (object)"Odśwież");
-        __builder.AddComponentParameter(5, "ButtonStyle", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Radzen.ButtonStyle>(global::Radzen.ButtonStyle.Secondary));
+        __builder.OpenComponent<RadzenButton>(3);
+        __builder.AddComponentParameter(4, "Text", "Odśwież");
+        __builder.AddComponentParameter(5, "ButtonStyle", ButtonStyle.Secondary);
         // Refresh is synchronous. The event callback re-renders the component after it returns, so
         // no StateHasChanged call is needed.
-        __builder.AddComponentParameter(6, "Click", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new global::System.Action(this.Refresh))));
+        __builder.AddComponentParameter(6, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Refresh)));
         __builder.CloseComponent();
         __builder.CloseElement();
         __builder.AddMarkupContent(7, "\n");
-        __builder.OpenComponent<global::Radzen.Blazor.RadzenCard>(8);
-        __builder.AddComponentParameter(9, "class", (object)"logs-card");
-        __builder.AddAttribute(10, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-            if (this.entries.Count == 0)
+        __builder.OpenComponent<RadzenCard>(8);
+        __builder.AddComponentParameter(9, "class", "logs-card");
+        __builder.AddAttribute(10, "ChildContent", (RenderFragment)((__builder2) => {
+            if (entries.Count == 0)
             {
                 __builder2.AddMarkupContent(11, "<p class=\"empty-text\">Brak wpisów.</p>");
             }
@@ -58,7 +61,7 @@ public class Logs : ComponentBase
                 __builder2.AddAttribute(13, "class", "logs-table");
                 __builder2.AddMarkupContent(14, "<thead><tr><th>Czas</th><th>Poziom</th><th>Kategoria</th><th>Komunikat</th></tr></thead>");
                 __builder2.OpenElement(15, "tbody");
-                foreach (var entry in this.entries)
+                foreach (var entry in entries)
                 {
                     __builder2.OpenElement(16, "tr");
                     __builder2.OpenElement(17, "td");

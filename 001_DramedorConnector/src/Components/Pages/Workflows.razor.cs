@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Radzen;
@@ -163,7 +164,7 @@ public class Workflows : ComponentBase, IDisposable
         messageStyle = style;
     }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "section");
         __builder.AddAttribute(1, "class", "page-heading");
@@ -172,9 +173,9 @@ public class Workflows : ComponentBase, IDisposable
         __builder.AddAttribute(4, "class", "workflow-actions");
         __builder.OpenElement(5, "select");
         __builder.AddAttribute(6, "value", selectedFile);
-        __builder.AddAttribute<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(7, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, new global::System.Func<global::Microsoft.AspNetCore.Components.ChangeEventArgs, global::System.Threading.Tasks.Task>(this.ChangeWorkflow)));
+        __builder.AddAttribute<ChangeEventArgs>(7, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, new Func<ChangeEventArgs, Task>(ChangeWorkflow)));
         __builder.AddAttribute(8, "aria-label", "Wybierz workflow");
-        foreach (var file in this.files)
+        foreach (var file in files)
         {
             __builder.OpenElement(9, "option");
             __builder.AddAttribute(10, "value", file);
@@ -183,53 +184,53 @@ public class Workflows : ComponentBase, IDisposable
         }
         __builder.CloseElement();
         __builder.AddMarkupContent(12, "\n        ");
-        __builder.OpenComponent<global::Radzen.Blazor.RadzenButton>(13);
-        __builder.AddComponentParameter(14, "Text", (object)"Odśwież");
-        __builder.AddComponentParameter(15, "ButtonStyle", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Radzen.ButtonStyle>(global::Radzen.ButtonStyle.Secondary));
-        __builder.AddComponentParameter(16, "Click", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new global::System.Func<global::System.Threading.Tasks.Task>(this.ReloadAsync))));
+        __builder.OpenComponent<RadzenButton>(13);
+        __builder.AddComponentParameter(14, "Text", "Odśwież");
+        __builder.AddComponentParameter(15, "ButtonStyle", ButtonStyle.Secondary);
+        __builder.AddComponentParameter(16, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ReloadAsync)));
         __builder.CloseComponent();
         __builder.AddMarkupContent(17, "\n        ");
-        __builder.OpenComponent<global::Radzen.Blazor.RadzenButton>(18);
-        __builder.AddComponentParameter(19, "Text", (object)"Uruchom teraz");
-        __builder.AddComponentParameter(20, "ButtonStyle", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Radzen.ButtonStyle>(global::Radzen.ButtonStyle.Secondary));
-        __builder.AddComponentParameter(21, "Click", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new global::System.Action(this.RunAsync))));
+        __builder.OpenComponent<RadzenButton>(18);
+        __builder.AddComponentParameter(19, "Text", "Uruchom teraz");
+        __builder.AddComponentParameter(20, "ButtonStyle", ButtonStyle.Secondary);
+        __builder.AddComponentParameter(21, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(RunAsync)));
         // Run and Save are both disabled while no file is selected, such as when the folder is
         // empty.
-        __builder.AddComponentParameter(22, "Disabled", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(string.IsNullOrWhiteSpace(selectedFile)));
+        __builder.AddComponentParameter(22, "Disabled", string.IsNullOrWhiteSpace(selectedFile));
         __builder.CloseComponent();
         __builder.AddMarkupContent(23, "\n        ");
-        __builder.OpenComponent<global::Radzen.Blazor.RadzenButton>(24);
-        __builder.AddComponentParameter(25, "Text", (object)"Zapisz zmiany");
-        __builder.AddComponentParameter(26, "Click", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new global::System.Func<global::System.Threading.Tasks.Task>(this.SaveAsync))));
-        __builder.AddComponentParameter(27, "Disabled", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(string.IsNullOrWhiteSpace(selectedFile)));
+        __builder.OpenComponent<RadzenButton>(24);
+        __builder.AddComponentParameter(25, "Text", "Zapisz zmiany");
+        __builder.AddComponentParameter(26, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(SaveAsync)));
+        __builder.AddComponentParameter(27, "Disabled", string.IsNullOrWhiteSpace(selectedFile));
         __builder.CloseComponent();
         __builder.CloseElement();
         __builder.CloseElement();
         if (!string.IsNullOrWhiteSpace(message))
         {
-            __builder.OpenComponent<global::Radzen.Blazor.RadzenAlert>(28);
-            __builder.AddComponentParameter(29, "AlertStyle", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Radzen.AlertStyle>(messageStyle));
-            __builder.AddComponentParameter(30, "class", (object)"page-alert");
-            __builder.AddAttribute(31, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => __builder2.AddContent(32, message)));
+            __builder.OpenComponent<RadzenAlert>(28);
+            __builder.AddComponentParameter(29, "AlertStyle", messageStyle);
+            __builder.AddComponentParameter(30, "class", "page-alert");
+            __builder.AddAttribute(31, "ChildContent", (RenderFragment)((__builder2) => __builder2.AddContent(32, message)));
             __builder.CloseComponent();
         }
-        __builder.OpenComponent<global::Radzen.Blazor.RadzenSplitter>(33);
-        __builder.AddComponentParameter(34, "class", (object)"workflow-splitter");
-        __builder.AddComponentParameter(35, "Orientation", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Radzen.Orientation>(global::Radzen.Orientation.Horizontal));
-        __builder.AddAttribute(36, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-            __builder2.OpenComponent<global::Radzen.Blazor.RadzenSplitterPane>(37);
-            __builder2.AddComponentParameter(38, "Size", (object)"33%");
-            __builder2.AddComponentParameter(39, "Min", (object)"320px");
-            __builder2.AddAttribute(40, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-                __builder3.OpenComponent<global::Radzen.Blazor.RadzenCard>(41);
-                __builder3.AddComponentParameter(42, "class", (object)"editor-card");
-                __builder3.AddAttribute(43, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
+        __builder.OpenComponent<RadzenSplitter>(33);
+        __builder.AddComponentParameter(34, "class", "workflow-splitter");
+        __builder.AddComponentParameter(35, "Orientation", Orientation.Horizontal);
+        __builder.AddAttribute(36, "ChildContent", (RenderFragment)((__builder2) => {
+            __builder2.OpenComponent<RadzenSplitterPane>(37);
+            __builder2.AddComponentParameter(38, "Size", "33%");
+            __builder2.AddComponentParameter(39, "Min", "320px");
+            __builder2.AddAttribute(40, "ChildContent", (RenderFragment)((__builder3) => {
+                __builder3.OpenComponent<RadzenCard>(41);
+                __builder3.AddComponentParameter(42, "class", "editor-card");
+                __builder3.AddAttribute(43, "ChildContent", (RenderFragment)((__builder4) => {
                     __builder4.OpenElement(44, "h2");
                     __builder4.AddContent(45, "YAML ");
                     __builder4.OpenElement(46, "small");
                     // The count includes a final empty line when the text ends with a newline. For
                     // example, "a\nb\n" counts as 3.
-                    __builder4.AddContent(47, (object)content.Split('\n').Length);
+                    __builder4.AddContent(47, content.Split('\n').Length);
                     __builder4.AddContent(48, " linii");
                     __builder4.CloseElement();
                     __builder4.CloseElement();
@@ -239,10 +240,10 @@ public class Workflows : ComponentBase, IDisposable
                     __builder4.AddAttribute(52, "class", "yaml-editor");
                     __builder4.AddAttribute(53, "spellcheck", "false");
                     __builder4.AddAttribute(54, "aria-label", "Definicja YAML");
-                    __builder4.AddAttribute(55, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(content));
+                    __builder4.AddAttribute(55, "value", BindConverter.FormatValue(content));
                     // Binding on input (not change) updates content on every keystroke, which
                     // re-renders the page and redraws the diagram each time.
-                    __builder4.AddAttribute<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(56, "oninput", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder((object)this, (string __value) => content = __value, content));
+                    __builder4.AddAttribute<ChangeEventArgs>(56, "oninput", EventCallback.Factory.CreateBinder(this, (string __value) => content = __value, content));
                     __builder4.SetUpdatesAttributeName("value");
                     __builder4.CloseElement();
                 }));
@@ -250,12 +251,12 @@ public class Workflows : ComponentBase, IDisposable
             }));
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(57, "\n    ");
-            __builder2.OpenComponent<global::Radzen.Blazor.RadzenSplitterPane>(58);
-            __builder2.AddComponentParameter(59, "Min", (object)"420px");
-            __builder2.AddAttribute(60, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-                __builder3.OpenComponent<global::Radzen.Blazor.RadzenCard>(61);
-                __builder3.AddComponentParameter(62, "class", (object)"diagram-card");
-                __builder3.AddAttribute(63, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
+            __builder2.OpenComponent<RadzenSplitterPane>(58);
+            __builder2.AddComponentParameter(59, "Min", "420px");
+            __builder2.AddAttribute(60, "ChildContent", (RenderFragment)((__builder3) => {
+                __builder3.OpenComponent<RadzenCard>(61);
+                __builder3.AddComponentParameter(62, "class", "diagram-card");
+                __builder3.AddAttribute(63, "ChildContent", (RenderFragment)((__builder4) => {
                     __builder4.AddMarkupContent(64, "<h2>Diagram definicji</h2>\n            <div id=\"workflow-diagram\" class=\"workflow-diagram\" aria-label=\"Diagram definicji YAML\"></div>");
                 }));
                 __builder3.CloseComponent();
