@@ -69,8 +69,7 @@ public static class ConnectorStartupMenu
                 case "3":
                     // Only a successful scheduling ends the menu; on failure the menu is shown
                     // again.
-                    var stopForUpdate = await ScheduleUpdateAsync(updater, cancellationToken);
-                    if (stopForUpdate)
+                    if (await ScheduleUpdateAsync(updater, cancellationToken))
                     {
                         return true;
                     }

@@ -94,8 +94,7 @@ public sealed class WorkflowTemplateRenderer : IWorkflowTemplateRenderer
             return await EvaluateExpressionAsync(singleMatch.Groups[1].Value, context, cancellationToken);
         }
 
-        var result = await RenderStringAsync(template, context, cancellationToken);
-        return result;
+        return await RenderStringAsync(template, context, cancellationToken);
     }
 
     private object? EvaluatePath(string path, WorkflowExecutionContext context)

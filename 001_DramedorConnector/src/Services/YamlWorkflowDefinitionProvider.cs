@@ -75,13 +75,12 @@ public sealed class YamlWorkflowDefinitionProvider(
 
         // The cache is assigned only after the loop completes, so a fail-fast exception leaves no
         // partial list cached.
-        var result = definitions;
         if (!_workflowOptions.ReloadOnChange)
         {
-            _cachedDefinitions = result;
+            _cachedDefinitions = definitions;
         }
 
-        return Task.FromResult<IReadOnlyCollection<WorkflowDefinition>>(result);
+        return Task.FromResult<IReadOnlyCollection<WorkflowDefinition>>(definitions);
     }
 
     private string ResolveWorkflowDirectory()
