@@ -46,7 +46,7 @@ public static class ApiProblemDetailsWriter
                 "Metoda HTTP nie jest obsługiwana dla tego zasobu."),
             StatusCodes.Status500InternalServerError => ("Wewnętrzny błąd serwera", "Wystąpił nieoczekiwany błąd."),
             StatusCodes.Status503ServiceUnavailable => ("Usługa niedostępna", "Usługa jest tymczasowo niedostępna."),
-            504 => ("Przekroczono czas operacji", "Usługa zależna nie odpowiedziała w wymaganym czasie."),
+            StatusCodes.Status504GatewayTimeout => ("Przekroczono czas operacji", "Usługa zależna nie odpowiedziała w wymaganym czasie."),
             _ => ("Błąd żądania", "Żądanie nie mogło zostać obsłużone.")
         };
     }

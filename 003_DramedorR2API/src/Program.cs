@@ -139,8 +139,8 @@ public class Program
             app.UseStatusCodePages(async statusCodeContext =>
             {
                 var context = statusCodeContext.HttpContext;
-                var (title, type) = ApiProblemDetailsWriter.ForStatusCode(context.Response.StatusCode);
-                await ApiProblemDetailsWriter.WriteAsync(context, context.Response.StatusCode, title, type);
+                var (title, error) = ApiProblemDetailsWriter.ForStatusCode(context.Response.StatusCode);
+                await ApiProblemDetailsWriter.WriteAsync(context, context.Response.StatusCode, title, error);
             });
             app.UseAuthentication();
             if (app.Environment.IsDevelopment())

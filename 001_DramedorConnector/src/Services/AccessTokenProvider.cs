@@ -90,8 +90,8 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
     private static bool TryGetExpiration(string token, out DateTimeOffset expiration)
     {
         expiration = default;
-        string[] array = token.Split('.');
-        if (array.Length != 3)
+        string[] parts = token.Split('.');
+        if (parts.Length != 3)
         {
             return false;
         }
@@ -100,16 +100,16 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
         {
             // The JWT payload is base64url. It is mapped to the standard alphabet and padded to a
             // multiple of 4; for example, a length of 10 gets 2 '=' characters.
-            string base64 = array[1].Replace('-', '+').Replace('_', '/');
+            string base64 = parts[1].Replace('-', '+').Replace('_', '/');
             base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
             using JsonDocument jsonDocument = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
-            if (!jsonDocument.RootElement.TryGetProperty("exp", out JsonElement value) || !value.TryGetInt64(out long result))
+            if (!jsonDocument.RootElement.TryGetProperty("exp", out JsonElement value) || !value.TryGetInt64(out long unixSeconds))
             {
                 return false;
             }
 
             // exp is in Unix seconds. For example, 1700000000 becomes a UTC DateTimeOffset.
-            expiration = DateTimeOffset.FromUnixTimeSeconds(result);
+            expiration = DateTimeOffset.FromUnixTimeSeconds(unixSeconds);
             return true;
         }
         catch (FormatException)
