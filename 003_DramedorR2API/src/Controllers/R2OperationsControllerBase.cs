@@ -911,6 +911,7 @@ namespace Dramedor.R2API.Controllers
                             return BadRequest(new { success = false, error = $"Nie można zarejestrować operacji „{RcpRegistrationFlow.GetTemporaryExitName(temporaryExitRegister)}” (brak wejścia)" });
                     }
                 }
+                else
                 {
                     return BadRequest(new { success = false, error = "Niewłaściwe parametry polecenia" });
                 }
